@@ -1,0 +1,38 @@
+namespace torvoLio
+{
+    /// <summary>
+    /// Command 0x03. Framed, it is sent to ChainPosition. Unframed, it is cmd followed by the raw
+    /// data. Both paths read data.Length, so an array must be passed.
+    /// </summary>
+    internal class EndUpdate : AdsCommand
+    {
+        public EndUpdate(bool framed = false, byte position = 0x00)
+        {
+            this.IsFramed = framed;
+            this.ChainPosition = position;
+            this.HexCommand = 0x03;
+        }
+        public override Frame execute(byte[] data = null)
+        {
+            Frame frame;
+            if (this.IsFramed)
+            {
+                frame = new Frame(this.ChainPosition, this.HexCommand, data);
+                base.send(ref frame, false);
+            }
+            else
+            {
+                frame = new Frame();
+                frame.cmd = this.HexCommand;
+                frame.dlc = data.Length;
+                for (int i = 0; i < data.Length; i++)
+                {
+                    frame.data.xData[i] = data[i];
+                }
+                base.send(ref frame, false);
+            }
+            base.wait(2);
+            return ReceiveFrame;
+        }
+    }
+}
