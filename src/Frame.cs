@@ -220,8 +220,10 @@ namespace torvoLio
         }
         private void validate()
         {
+            // computeCRC overwrites crc, so the received value is kept for the comparison.
+            ushort received = this.crc;
             ushort checksum = this.computeCRC();
-            if (checksum == this.crc)
+            if (checksum == received)
             {
                 this.m_isNewFrame = true;
                 return;
