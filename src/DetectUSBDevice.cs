@@ -49,6 +49,17 @@ namespace torvoLio
         public const int SPDRP_DEVICEDESC = 0;
 
         /// <summary>
+        /// The part of the friendly name that marks this cable; DetectWebLinkDevice names its own.
+        /// </summary>
+        protected virtual string FriendlyNamePartial
+        {
+            get
+            {
+                return FTDIBUS_FRIENDLY_NAME_PARTIAL;
+            }
+        }
+
+        /// <summary>
         ///  detect connected device 
         /// </summary>
         /// <param name="com"> gets set to comx if detected</param>
@@ -74,7 +85,7 @@ namespace torvoLio
                     string name = deviceName.ToString();
                     // com can be changed even when the check fails, because FindComInString
                     // assigns it before validating.
-                    if (name.Contains(FTDIBUS_FRIENDLY_NAME_PARTIAL) && this.FindComInString(name, ref com))
+                    if (name.Contains(this.FriendlyNamePartial) && this.FindComInString(name, ref com))
                     {
                         data = "";
                         return true;

@@ -46,10 +46,10 @@ namespace torvoLio
         /// </summary>
         protected new void send(ref Frame f, bool data_only = false)
         {
-            AdsCommand.receive_frame = new Frame();
+            receive_frame = new Frame();
             try
             {
-                AdsCommand.serial_connection.ReadExisting();
+                serial_connection.ReadExisting();
             }
             catch (Exception)
             {
@@ -58,31 +58,31 @@ namespace torvoLio
             if (data_only)
             {
                 f.isFramed = false;
-                AdsCommand.receive_frame.isFramed = false;
-                AdsCommand.serial_connection.Write(f.data.xData, 0, f.dlc);
+                receive_frame.isFramed = false;
+                serial_connection.Write(f.data.xData, 0, f.dlc);
                 return;
             }
             if (f.cmdGrp != 0)
             {
-                AdsCommand.receive_frame.isFramed = true;
+                receive_frame.isFramed = true;
                 f.isFramed = true;
                 byte[] bytes = f.ToByteArray();
                 // Frames over 200 bytes are written in two Write calls. Example: 211 bytes go out
-                // as 105 bytes, then 106 bytes starting at index 105.
+                // as 105 bytes, then 106 bytes starting at index 105; 212 bytes as 106 and 106.
                 if (bytes.Length > 200)
                 {
                     int half = bytes.Length / 2;
-                    int secondLength = bytes.Length / 2 + 1;
+                    int secondLength = bytes.Length - half;
                     byte[] secondPart = new byte[secondLength];
                     for (int i = 0; i < secondLength; i++)
                     {
                         secondPart[i] = bytes[i + half];
                     }
-                    AdsCommand.serial_connection.Write(bytes, 0, half);
-                    AdsCommand.serial_connection.Write(secondPart, 0, secondLength);
+                    serial_connection.Write(bytes, 0, half);
+                    serial_connection.Write(secondPart, 0, secondLength);
                     return;
                 }
-                AdsCommand.serial_connection.Write(bytes, 0, bytes.Length);
+                serial_connection.Write(bytes, 0, bytes.Length);
                 return;
             }
             else
@@ -91,12 +91,12 @@ namespace torvoLio
                 // Write, with a 10 ms sleep before each byte. Example: 5 bytes take at least 50
                 // ms.
                 f.isFramed = false;
-                AdsCommand.receive_frame.isFramed = false;
+                receive_frame.isFramed = false;
                 byte[] singleBytes = f.ToByteArray();
                 for (int j = 0; j < singleBytes.Length; j++)
                 {
                     System.Threading.Thread.Sleep(10);
-                    AdsCommand.serial_connection.Write(singleBytes, j, 1);
+                    serial_connection.Write(singleBytes, j, 1);
                 }
                 return;
             }

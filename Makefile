@@ -1,0 +1,5 @@
+# make test: builds the control and the tests, then runs all tests.
+test:
+	dotnet test tests
+
+.PHONY: test
