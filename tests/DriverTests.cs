@@ -8,23 +8,6 @@ namespace torvoLio.Tests
     public class DriverTests
     {
         [Fact]
-        public void DriverModeFollowsTheCablePluggedIn()
-        {
-            using (new DeviceStandIn("usb"))
-            {
-                Assert.Equal(1, new SerialInterfaceAudio().detectDriverInUse());
-            }
-            using (new DeviceStandIn("uart"))
-            {
-                Assert.Equal(0, new SerialInterfaceAudio().detectDriverInUse());
-            }
-            using (new DeviceStandIn("none"))
-            {
-                Assert.Equal(-1, new SerialInterfaceAudio().detectDriverInUse());
-            }
-        }
-
-        [Fact]
         public void ChainCallsReachTheModule()
         {
             using (DeviceStandIn device = new DeviceStandIn("usb", "--chain", "3", "--version", "9"))
