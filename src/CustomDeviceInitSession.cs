@@ -18,14 +18,7 @@ namespace torvoLio
         /// </summary>
         public override Frame execute(byte[] data = null)
         {
-            Frame frame = new Frame();
-            frame.cmd = this.HexCommand;
-            frame.dlc = data.Length;
-            for (int i = 0; i < data.Length; i++)
-            {
-                frame.data.xData[i] = data[i];
-            }
-            base.send(ref frame, true);
+            base.sendCommand(data, true);
             base.wait(this.reply_length);
             return ReceiveFrame;
         }

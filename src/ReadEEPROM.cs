@@ -21,23 +21,7 @@ namespace torvoLio
         /// </summary>
         public override Frame execute(byte[] data = null)
         {
-            Frame frame;
-            if (this.IsFramed)
-            {
-                frame = new Frame(this.ChainPosition, this.HexCommand, data);
-                base.send(ref frame, false);
-            }
-            else
-            {
-                frame = new Frame();
-                frame.cmd = this.HexCommand;
-                frame.dlc = data.Length;
-                for (int i = 0; i < data.Length; i++)
-                {
-                    frame.data.xData[i] = data[i];
-                }
-                base.send(ref frame, false);
-            }
+            base.sendCommand(data);
             base.wait(this.page_size + 1);
             return ReceiveFrame;
         }

@@ -177,6 +177,29 @@ namespace torvoLio
 
         }
         /// <summary>
+        /// Sends HexCommand with data: framed to ChainPosition when IsFramed, else the command
+        /// byte and the data, or with data_only the data alone. data must not be null.
+        /// </summary>
+        protected void sendCommand(byte[] data, bool data_only = false)
+        {
+            Frame f;
+            if (IsFramed)
+            {
+                f = new Frame(ChainPosition, HexCommand, data);
+            }
+            else
+            {
+                f = new Frame();
+                f.cmd = HexCommand;
+                f.dlc = data.Length;
+                for (int i = 0; i < data.Length; ++i)
+                {
+                    f.data.xData[i] = data[i];
+                }
+            }
+            send(ref f, data_only);
+        }
+        /// <summary>
         /// Polls the port until the frame reports itself complete or WaitTimeout seconds pass,
         /// because Elapsed() is in seconds. Returns false on timeout, and the partial frame stays
         /// in receive_frame.
