@@ -107,20 +107,25 @@ namespace torvoLio.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ModuleFeaturesAreWrittenAndReadBack(bool frames)
+        [InlineData(false, 1)]
+        [InlineData(true, 13)] // a frame over 200 bytes goes out in two writes
+        public void ModuleFeaturesAreWrittenAndReadBack(bool frames, int pages)
         {
             using (DeviceStandIn device = new DeviceStandIn("usb", "--eeprom", EEPROM))
             {
                 TorvoLioPlugin plugin = Connected(MODULE, frames);
-                string page = Hex(16, 7);
-                Assert.True(plugin.setfeature("03", MODULE, page));
-                device.WaitFor("eeprom 30 " + page);
-                Assert.Equal(page + new string('0', 32), plugin.getfeature("0304", MODULE));
+                string data = Hex(16 * pages, 7);
+                Assert.True(plugin.setfeature("03", MODULE, data));
+                device.WaitFor("eeprom 30 " + data);
+                string addresses = "";
+                for (int page = 3; page <= 3 + pages; page++)
+                {
+                    addresses += page.ToString("X2");
+                }
+                Assert.Equal(data + new string('0', 32), plugin.getfeature(addresses, MODULE));
                 Assert.Equal("", plugin.getfeature("3", MODULE));
                 Assert.Equal((int)AdsPlugin.plugin_error.INVALID_ADDRESS, plugin.error);
-                plugin.disconnect.ToString();
+                Assert.True(plugin.disconnect);
             }
         }
 
@@ -132,7 +137,7 @@ namespace torvoLio.Tests
                 TorvoLioPlugin plugin = Connected(STARTER);
                 Assert.True(plugin.setfeature("1011", STARTER, "5AA5"));
                 Assert.Equal("5AA5", plugin.getfeature("1011", STARTER));
-                plugin.disconnect.ToString();
+                Assert.True(plugin.disconnect);
             }
         }
 
@@ -183,7 +188,7 @@ namespace torvoLio.Tests
                 device.WaitFor("flash complete 384");
                 Assert.Equal(code, string.Concat(device.Lines("page ").ConvertAll(l => l.Split(' ')[2])));
                 device.WaitFor("quit bootloader");
-                plugin.disconnect.ToString();
+                Assert.True(plugin.disconnect);
             }
         }
 
@@ -200,7 +205,7 @@ namespace torvoLio.Tests
                 Assert.Equal((int)AdsPlugin.plugin_state.FIRMWARE_LOAD_COMPLETE, plugin.status);
                 device.WaitFor("flash complete 192");
                 Assert.Equal(code, string.Concat(device.Lines("page ").ConvertAll(l => l.Split(' ')[2])));
-                plugin.disconnect.ToString();
+                Assert.True(plugin.disconnect);
             }
         }
 
@@ -224,7 +229,7 @@ namespace torvoLio.Tests
                 Assert.Equal((int)AdsPlugin.plugin_state.FIRMWARE_FLASHED_FAILED, plugin.status);
                 Assert.Equal((int)AdsPlugin.plugin_error.MAC_FAILED, plugin.error);
                 device.WaitFor("mac refused");
-                plugin.disconnect.ToString();
+                Assert.True(plugin.disconnect);
             }
         }
     }
