@@ -283,6 +283,7 @@ namespace torvoLio
                                 return -4;
                             }
                         }
+                        DetectUSBDevice.SetupDiDestroyDeviceInfoList(deviceInfoSet);
                         result = 0;
                     }
                 }

@@ -2,7 +2,7 @@ namespace torvoLio
 {
     /// <summary>
     /// Command 0x03. Framed, it is sent to ChainPosition. Unframed, it is cmd followed by the raw
-    /// data. Both paths read data.Length, so an array must be passed.
+    /// data. No data is sent as an empty payload.
     /// </summary>
     internal class EndUpdate : AdsCommand
     {
@@ -14,6 +14,7 @@ namespace torvoLio
         }
         public override Frame execute(byte[] data = null)
         {
+            data = data ?? new byte[0];
             Frame frame;
             if (this.IsFramed)
             {

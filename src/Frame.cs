@@ -157,7 +157,7 @@ namespace torvoLio
                 text += " ";
                 text += this.cmd.ToString("X");
                 text += " ";
-                for (int i = 0; i < this.dlc; i++)
+                for (int i = 0; i < this.dlc - 2; i++)
                 {
                     text += this.data.xData[i].ToString("X");
                     text += " ";
@@ -266,8 +266,9 @@ namespace torvoLio
                         break;
                     case 1:
                         this.cmd = a_c;
-                        // When dlc is 0, state 2 is skipped and the next byte is taken as the CRC.
-                        if (this.dlc != 0)
+                        // When dlc is 2 or less there is no payload, so state 2 is skipped and the
+                        // next byte is taken as the CRC.
+                        if (this.dlc > 2)
                         {
                             this.m_elemIndex++;
                             return;

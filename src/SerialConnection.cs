@@ -131,10 +131,14 @@ namespace torvoLio
             m_serialPort.WriteTimeout = WriteTimeout;
             m_serialPort.Parity = Parity;
             m_serialPort.StopBits = StopBits;
-            // Handshake is applied before RtsEnable. With RequestToSend or RequestToSendXOnOff
-            // handshaking, SerialPort throws InvalidOperationException when RtsEnable is assigned.
+            // With RequestToSend or RequestToSendXOnXOff handshaking the driver owns RTS, and
+            // SerialPort throws InvalidOperationException when RtsEnable is assigned, so Rts is
+            // applied only without them.
             m_serialPort.Handshake = Handshake;
-            m_serialPort.RtsEnable = Rts;
+            if (Handshake != Handshake.RequestToSend && Handshake != Handshake.RequestToSendXOnXOff)
+            {
+                m_serialPort.RtsEnable = Rts;
+            }
             m_serialPort.DtrEnable = Dtr;
             m_serialPort.Encoding = Enc;
         }

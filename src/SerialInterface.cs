@@ -538,7 +538,11 @@ namespace torvoLio
                     useUSB = true;
                 }
 
-                _serialPort.PortName = port;
+                // An open port can't be renamed; the UART branch below cycles it as it is.
+                if (!_serialPort.IsOpen)
+                {
+                    _serialPort.PortName = port;
+                }
                 _serialPort.BaudRate = 9600;
                 _serialPort.Parity = Parity.None;
                 _serialPort.DataBits = 8;
@@ -574,10 +578,17 @@ namespace torvoLio
                     // need to flush the UART until when get error on reading
                     byte t = 0;
                     // Drains up to ten stale bytes and stops early once a zero byte arrives and
-                    // nothing more is buffered.
+                    // nothing more is buffered, or once a read times out.
                     for (int j = 0; j < 10; j++)
                     {
-                        t = (byte)_serialPort.ReadByte();
+                        try
+                        {
+                            t = (byte)_serialPort.ReadByte();
+                        }
+                        catch (TimeoutException)
+                        {
+                            break;
+                        }
 
                         if (t == 0)
                         {
@@ -595,7 +606,7 @@ namespace torvoLio
                         }
                     }
                 }
-                else
+                else if (!_serialPort.IsOpen)
                 {
                     _serialPort.Open();
                 }
@@ -778,8 +789,8 @@ namespace torvoLio
 
                 int s = 32;
 
-                // Over USB the block is written in 32-byte chunks; any remainder past a multiple
-                // of 32 is not sent. For example 100 bytes sends 96.
+                // Over USB the block is written in 32-byte chunks, then the remainder past a
+                // multiple of 32. For example 100 bytes go out as 32, 32, 32 and 4.
                 if (useUSB && (blocksize > s))
                 {
                     int count = blocksize / s;
@@ -787,6 +798,7 @@ namespace torvoLio
                     {
                         _serialPort.Write(code, j * s, s);
                     }
+                    _serialPort.Write(code, count * s, blocksize % s);
                 }
                 else
                 {

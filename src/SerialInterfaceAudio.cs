@@ -568,8 +568,11 @@ namespace torvoLio
 
                 ComPortDetected = detected_com_port;
 
-                // Set the default settings
-                _serialPort.PortName = ComPortDetected;
+                // Set the default settings; an open port can't be renamed, and is reset below
+                if (!_serialPort.IsOpen)
+                {
+                    _serialPort.PortName = ComPortDetected;
+                }
 
                 _serialPort.BaudRate = DEFAULT_BAUD_RATE;
                 _serialPort.Parity = Parity.None;
@@ -585,7 +588,10 @@ namespace torvoLio
 
                 if (useUSB)
                 {                    
-                    _serialPort.Open();
+                    if (!_serialPort.IsOpen)
+                    {
+                        _serialPort.Open();
+                    }
                 }
                 else
                 {
@@ -609,11 +615,17 @@ namespace torvoLio
                     //first check if the modules are in the starter mode
                     byte data_read = 0x00;
                     // Drains up to 10 bytes left on the line after opening. It stops early on a
-                    // 0x00 when nothing more is waiting. A read timeout here throws and ends the
-                    // call with code 4.
+                    // 0x00 when nothing more is waiting, or when a read times out.
                     for (int i = 0; i < 0x0a; i++)
                     {
-                        data_read = (byte)_serialPort.ReadByte();
+                        try
+                        {
+                            data_read = (byte)_serialPort.ReadByte();
+                        }
+                        catch (TimeoutException)
+                        {
+                            break;
+                        }
                         if (data_read == 0x00)
                         {
                             //if the port was open too fast
@@ -857,8 +869,8 @@ namespace torvoLio
 
                 //to fix problem with USB-converter, it will divide code into chunks
                 int chunk_size = 32; // size of code block sent @ a time
-                // Over USB, the block goes out in 32-byte writes. Only whole chunks are written.
-                // For example, a blocksize of 100 gives 3 writes, 96 bytes in all.
+                // Over USB, the block goes out in 32-byte writes, then the rest. For example, a
+                // blocksize of 100 gives 32, 32, 32 and 4 bytes.
                 if ((useUSB) && (blocksize > chunk_size))
                 {
                     int loops = blocksize / chunk_size;
@@ -867,6 +879,7 @@ namespace torvoLio
                     {
                         _serialPort.Write(code, (int)(j * chunk_size), chunk_size);
                     }
+                    _serialPort.Write(code, loops * chunk_size, blocksize % chunk_size);
                 }
                 else
                 {
@@ -962,9 +975,9 @@ namespace torvoLio
                 //Create a local holder for the lock code
                 if (lockCode.Length > 0)
                 {
-                    // From here on, data_buffer refers to the caller's lockCode array rather than
-                    // a copy.
-                    data_buffer = lockCode;
+                    // A copy, so later commands that reuse data_buffer leave the caller's code
+                    // as it was.
+                    data_buffer = (byte[])lockCode.Clone();
                 }
                 else
                 {
@@ -1121,6 +1134,7 @@ namespace torvoLio
             // This timeout is not restored if execute throws, because this method has no catch.
             _serialPort.ReadTimeout = read_timeout;
             init_update_instance.SerialConnection = _serialPort;
+            init_update_instance.HexCommand = command;
             init_update_instance.WaitTimeout = wait_timeout;
 
             frame_buffer = init_update_instance.execute(ctr);
@@ -1495,8 +1509,11 @@ namespace torvoLio
                     
                     ComPortDetected = detected_com_port;
 
-                    // Set the default settings
-                    _serialPort.PortName = ComPortDetected;
+                    // Set the default settings; an open port can't be renamed, and is reset below
+                    if (!_serialPort.IsOpen)
+                    {
+                        _serialPort.PortName = ComPortDetected;
+                    }
 
                     _serialPort.BaudRate = DEFAULT_BAUD_RATE;
                     _serialPort.Parity = Parity.None;

@@ -388,7 +388,7 @@ namespace torvoLio
                 int result = serial_interface.custom_device_write_eeprom(addresses, data_write);
                 return result == 0 || fail(customDeviceError(result, plugin_error.FEATURE_WRITE_ERROR));
             }
-            return serial_interface.module_write_eeprom(addresses[0], data_write, AdsBootloaderCommand.WRITE_EEPROM_PAGE, command_timeout) || fail(plugin_error.FEATURE_WRITE_ERROR);
+            return serial_interface.module_write_eeprom(addresses[0], data_write, UseFrames ? AdsBootloaderCommand.FRAMED_WRITE_EEPROM_PAGE : AdsBootloaderCommand.WRITE_EEPROM_PAGE, command_timeout) || fail(plugin_error.FEATURE_WRITE_ERROR);
         }
 
         private bool parseAddresses(string addr, out byte[] addresses)

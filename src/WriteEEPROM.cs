@@ -11,7 +11,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x06;
+            this.HexCommand = framed ? AdsBootloaderCommand.FRAMED_WRITE_EEPROM_PAGE : AdsBootloaderCommand.WRITE_EEPROM_PAGE;
         }
         /// <summary>
         /// Calls this.send, which hides AdsCommand.send. It is chosen here by the static type, not

@@ -343,7 +343,7 @@ namespace torvoLio
             m_callBackArrayList = a_callBackArrayList;
 
             BackgroundWorker bw_for_wait_callback_function = new BackgroundWorker();
-            bw_for_wait_callback_function.DoWork += new DoWorkEventHandler(bwCallback);
+            bw_for_wait_callback_function.DoWork += delegate { Thread.Sleep(m_sleepTimeInMill); m_callBackArrayList(new System.Collections.ArrayList()); };
             bw_for_wait_callback_function.RunWorkerAsync();
         }
 
@@ -394,12 +394,9 @@ namespace torvoLio
 
         private static long ticksToUS(long a_nbTicks)
         {
-            // Assumes a 100 ns tick; 250 ticks become 25,000 ns and then 25 us, with any fraction
-            // of a microsecond dropped.
-            long us_in_ns = a_nbTicks * 100;
-            long ticks = us_in_ns / 1000;
-
-            return ticks;
+            // A tick lasts 1 / Stopwatch.Frequency s; with 10,000,000 ticks a second, 250 ticks
+            // become 25 us, with any fraction of a microsecond dropped.
+            return (long)(a_nbTicks * 1000000.0 / Stopwatch.Frequency);
         }
     }
 

@@ -171,7 +171,8 @@ class Device:
         else:
             self.say('unknown %02X' % cmd)
 
-    # Modules, framed: dst, dlcH, dlcL, 0xFF, cmd, payload, crcH, crcL.
+    # Modules, framed: dst, dlcH, dlcL, 0xFF, cmd, payload, crcH, crcL. The CTR and the EEPROM
+    # write take their framed commands 0x28 and 0x26.
     def frame(self, dst, head):
         dlc = head[0] << 8 | head[1]
         body = self.read(dlc + 1)
@@ -191,7 +192,7 @@ class Device:
             reply = [0x02, self.args.version]
         elif cmd == 0x24:
             reply = self.unlock(payload)
-        elif cmd == 0x01 and self.unlocked:
+        elif cmd == 0x28 and self.unlocked:
             self.ctr(payload)
             reply = [ACK]
         elif cmd == 0x22 and self.unlocked:
@@ -202,7 +203,7 @@ class Device:
         elif cmd == 0x20:
             page, length = payload[0] << 8 | payload[1], payload[2] << 8 | payload[3]
             reply = list(self.eeprom[page * 16:page * 16 + length]) + [ACK]
-        elif cmd == 0x06:
+        elif cmd == 0x26:
             self.write_eeprom(payload[0] * 16, payload[1:])
             reply = [ACK]
         elif cmd in (0x04, 0x07, 0x08, 0x27):

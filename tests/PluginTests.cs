@@ -64,6 +64,7 @@ namespace torvoLio.Tests
                 using (new DeviceStandIn(cable, "--version", "17", "--eeprom", EEPROM))
                 {
                     TorvoLioPlugin plugin = Connected(MODULE);
+                    Assert.True(plugin.connect, "reconnect on the open port failed");
                     Assert.Equal(17, plugin.bootloader);
                     Assert.Equal("123456789A", plugin.serial);
                     Assert.True(plugin.disconnect);
@@ -147,6 +148,7 @@ namespace torvoLio.Tests
             using (DeviceStandIn device = new DeviceStandIn("uart", "--kind", "custom", "--custom-size", "64"))
             {
                 TorvoLioPlugin plugin = Connected(CUSTOM);
+                Assert.True(plugin.connect, "reconnect on the open port failed");
                 device.WaitFor("session opened");
                 Assert.True(plugin.setfeature("05", CUSTOM, "7E"));
                 Assert.Equal("7E00", plugin.getfeature("0506", CUSTOM));
@@ -170,22 +172,23 @@ namespace torvoLio.Tests
         }
 
         [Theory]
-        [InlineData("usb", false)]
-        [InlineData("uart", true)]
-        public void ModuleFirmwareIsWritten(string cable, bool frames)
+        [InlineData("usb", false, 3, 128)]
+        [InlineData("uart", true, 3, 128)]
+        [InlineData("usb", false, 30, 100)] // an unknown version takes a block that is no multiple of 32
+        public void ModuleFirmwareIsWritten(string cable, bool frames, int version, int blocksize)
         {
-            using (DeviceStandIn device = new DeviceStandIn(cable, "--version", "3", "--page", "128"))
+            using (DeviceStandIn device = new DeviceStandIn(cable, "--version", version.ToString(), "--page", blocksize.ToString()))
             {
                 TorvoLioPlugin plugin = Connected(MODULE, frames);
                 Assert.True(plugin.unlockBootLoader(UNLOCK, 0));
-                string code = Hex(3 * 128, 3);
-                plugin.flash(Hex(16, 1) + code + Hex(16, 2), 128, MODULE, "02");
+                string code = Hex(3 * blocksize, 3);
+                plugin.flash(Hex(16, 1) + code + Hex(16, 2), blocksize, MODULE, "02");
                 Assert.Equal((int)AdsPlugin.plugin_state.FIRMWARE_RECEIVED, plugin.status);
                 plugin.startToWrite();
                 WaitWhileLoading(plugin);
                 Assert.Equal((int)AdsPlugin.plugin_state.FIRMWARE_LOAD_COMPLETE, plugin.status);
                 Assert.Equal(100, plugin.onreadystatechange);
-                device.WaitFor("flash complete 384");
+                device.WaitFor("flash complete " + 3 * blocksize);
                 Assert.Equal(code, string.Concat(device.Lines("page ").ConvertAll(l => l.Split(' ')[2])));
                 device.WaitFor("quit bootloader");
                 Assert.True(plugin.disconnect);

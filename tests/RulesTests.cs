@@ -4,7 +4,7 @@ namespace torvoLio.Tests
 {
     /// <summary>
     /// The rules the jobs rest on, with no device: frames and their CRC, the custom device's
-    /// checksum, and the hex text the page hands over.
+    /// checksum, the hex text the page hands over, and the stopwatch's delayed call.
     /// </summary>
     public class RulesTests
     {
@@ -39,6 +39,14 @@ namespace torvoLio.Tests
                 corrupted.add(b);
             }
             Assert.False(corrupted.isNewFrame);
+
+            // A length of 2 is the command alone: the CRC follows at once.
+            Frame empty = new Frame();
+            foreach (byte b in new Frame(0x00, AdsBootloaderCommand.FRAMED_MODE, new byte[0]).ToByteArray())
+            {
+                empty.add(b);
+            }
+            Assert.True(empty.isNewFrame);
         }
 
         [Fact]
@@ -74,6 +82,14 @@ namespace torvoLio.Tests
                 sum += b;
             }
             Assert.Equal(0, sum % 256);
+        }
+
+        [Fact]
+        public void StopwatchCallsTheArrayListCallbackAfterItsWait()
+        {
+            System.Threading.ManualResetEvent called = new System.Threading.ManualResetEvent(false);
+            new AdsStopwatch().waitArrayList(10, list => called.Set());
+            Assert.True(called.WaitOne(2000));
         }
 
         [Fact]
