@@ -245,9 +245,8 @@ namespace torvoLio
                         return -2;
                     }
                 }
-                // Only the first class GUID is used. Flag 2 is DIGCF_PRESENT, so only devices
-                // attached now are listed.
-                deviceInfoSet = DetectUSBDevice.SetupDiGetClassDevsA(ref guids[0], 0u, IntPtr.Zero, 2u);
+                // Only the first class GUID is used, and only devices attached now are listed.
+                deviceInfoSet = DetectUSBDevice.SetupDiGetClassDevsA(ref guids[0], 0u, IntPtr.Zero, DIGCF_PRESENT);
                 if (deviceInfoSet.ToInt32() == -1 && !success)
                 {
                     DeviceName = new StringBuilder("");
@@ -271,11 +270,11 @@ namespace torvoLio
                     else
                     {
                         DeviceName.Capacity = MAX_DEV_LEN;
-                        // 12 is SPDRP_FRIENDLYNAME. If it cannot be read, 0 (SPDRP_DEVICEDESC) is
-                        // tried instead.
-                        if (!DetectUSBDevice.SetupDiGetDeviceRegistryPropertyA(deviceInfoSet, deviceInfoData, 12u, 0u, DeviceName, MAX_DEV_LEN, IntPtr.Zero))
+                        // If the friendly name cannot be read, the device description is tried
+                        // instead.
+                        if (!DetectUSBDevice.SetupDiGetDeviceRegistryPropertyA(deviceInfoSet, deviceInfoData, SPDRP_FRIENDLYNAME, 0u, DeviceName, MAX_DEV_LEN, IntPtr.Zero))
                         {
-                            success = DetectUSBDevice.SetupDiGetDeviceRegistryPropertyA(deviceInfoSet, deviceInfoData, 0u, 0u, DeviceName, MAX_DEV_LEN, IntPtr.Zero);
+                            success = DetectUSBDevice.SetupDiGetDeviceRegistryPropertyA(deviceInfoSet, deviceInfoData, SPDRP_DEVICEDESC, 0u, DeviceName, MAX_DEV_LEN, IntPtr.Zero);
                             if (!success)
                             {
                                 DetectUSBDevice.SetupDiDestroyDeviceInfoList(deviceInfoSet);

@@ -236,10 +236,7 @@ namespace torvoLio
         /// </summary>
         public void add(byte a_c)
         {
-            byte[] buffer = this.m_buffer;
-            int bufferIndex;
-            this.m_bufferIndex = (bufferIndex = this.m_bufferIndex) + 1;
-            buffer[bufferIndex] = a_c;
+            this.m_buffer[this.m_bufferIndex++] = a_c;
             if (this.m_isFrameUnpacketingActivated)
             {
                 switch (this.m_elemIndex)
@@ -253,11 +250,11 @@ namespace torvoLio
                             // stream.
                             if (this.m_bufferIndex - 2 >= 0)
                             {
-                                this.dlc = (int)this.m_buffer[this.m_bufferIndex - 2];
+                                this.dlc = this.m_buffer[this.m_bufferIndex - 2];
                             }
                             else
                             {
-                                this.dlc = (int)this.m_buffer[this.m_bufferIndex - 1];
+                                this.dlc = this.m_buffer[this.m_bufferIndex - 1];
                             }
                             this.cmdGrp = a_c;
                             this.m_elemIndex++;
@@ -276,18 +273,13 @@ namespace torvoLio
                         this.m_elemIndex += 2;
                         return;
                     case 2:
+                        this.data.xData[this.m_dataIndex++] = a_c;
+                        if (this.m_dataIndex == this.dlc - 2)
                         {
-                            byte[] xData = this.data.xData;
-                            int dataIndex;
-                            this.m_dataIndex = (dataIndex = this.m_dataIndex) + 1;
-                            xData[dataIndex] = a_c;
-                            if (this.m_dataIndex == this.dlc - 2)
-                            {
-                                this.m_elemIndex++;
-                                return;
-                            }
-                            break;
+                            this.m_elemIndex++;
+                            return;
                         }
+                        break;
                     case 3:
                         if (this.data.xData[1] == 27)
                         {
@@ -310,10 +302,7 @@ namespace torvoLio
                 }
                 return;
             }
-            byte[] rawData = this.data.xData;
-            int dataIndex2;
-            this.m_dataIndex = (dataIndex2 = this.m_dataIndex) + 1;
-            rawData[dataIndex2] = a_c;
+            this.data.xData[this.m_dataIndex++] = a_c;
             // In unframed mode every byte goes straight to xData, and completion depends only on
             // m_dataIndex reaching m_waitNBChars.
             this.m_elemIndex = 0;
@@ -355,7 +344,7 @@ namespace torvoLio
         /// Holds the raw bytes received since the last completed frame. m_bufferIndex goes back to
         /// 0 only in reinitVars.
         /// </summary>
-        private byte[] m_buffer = new byte[263];
+        private byte[] m_buffer = new byte[ads.I2C_RX_BUFFER_SIZE];
 
         private int m_bufferIndex;
 
