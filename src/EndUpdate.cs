@@ -10,7 +10,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x03;
+            this.HexCommand = AdsBootloaderCommand.SEND_MAC;
         }
         public override Frame execute(byte[] data = null)
         {

@@ -6,7 +6,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x23;
+            this.HexCommand = AdsBootloaderCommand.GET_CHAIN;
         }
         /// <summary>
         /// data is ignored. Framed, it sends an empty payload with dlc 2. Unframed, dlc stays 0, so

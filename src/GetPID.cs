@@ -9,7 +9,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x21;
+            this.HexCommand = AdsBootloaderCommand.GET_PRODUCT_ID;
         }
         /// <summary>
         /// Command 0x21, with the same send paths as the other commands. It passes 17 to wait where

@@ -6,7 +6,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x01;
+            this.HexCommand = AdsBootloaderCommand.ALL_SEND_CTR;
         }
         /// <summary>
         /// Command 0x01 with the usual framed or unframed paths, then wait(1). data must not be

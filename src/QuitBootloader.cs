@@ -9,7 +9,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x05;
+            this.HexCommand = AdsBootloaderCommand.QUIT_BOOTLOADER;
         }
         /// <summary>
         /// data is ignored. ReceiveFrame is returned without calling wait, so it may not hold a

@@ -36,10 +36,10 @@ namespace torvoLio
                 if (_serialPort.IsOpen == false)
                     _serialPort.Open();
 
-                buffer[0] = 11;
+                buffer[0] = AdsBootloaderCommand.RESET;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 'U')
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
                 else
                     _serialPort.ReadByte();
@@ -59,7 +59,7 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 5;
+                buffer[0] = AdsBootloaderCommand.QUIT_BOOTLOADER;
                 _serialPort.Write(buffer, 0, 1);
                 return 0;
             }
@@ -92,7 +92,7 @@ namespace torvoLio
                 for (int i = 0; i < 9; i++)
                     buffer[i] = (byte)_serialPort.ReadByte();
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                 {
                     _serialPort.ReadTimeout = defaultReadTimeOut;
                     return 1;
@@ -137,10 +137,10 @@ namespace torvoLio
 
             try
             {
-                buffer[0] = 4;
+                buffer[0] = AdsBootloaderCommand.KEEP_ALIVE;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 return 0;
@@ -166,7 +166,7 @@ namespace torvoLio
                         return;
                     }
 
-                    buffer[0] = 11;
+                    buffer[0] = AdsBootloaderCommand.RESET;
                     _serialPort.Write(buffer, 0, 1);
 
                     // some machine, after loadind Samba module, will cause this port return 0? In this case, 'UART' will not be put in the read stream
@@ -175,7 +175,7 @@ namespace torvoLio
                     try
                     {
                         // A read failure here is swallowed so shutdown never throws.
-                        if (_serialPort.ReadByte() != 0x55)
+                        if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                             return;
 
                         _serialPort.ReadByte();
@@ -199,7 +199,7 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 0;
+                buffer[0] = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 _serialPort.Write(buffer, 0, 1);
 
@@ -208,7 +208,7 @@ namespace torvoLio
                     SN[i] = (byte)_serialPort.ReadByte();
 
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 return 0;
@@ -234,7 +234,7 @@ namespace torvoLio
 
             try
             {
-                buffer[0] = (int)AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
+                buffer[0] = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 _serialPort.Write(buffer, 0, 1);
 
@@ -249,7 +249,7 @@ namespace torvoLio
                 for (int i = 0; i < 10; i++)
                     buffer[i] = (byte)_serialPort.ReadByte();
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                 {
                     err = 1;
                 }
@@ -275,7 +275,7 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 0;
+                buffer[0] = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = address;
                 _serialPort.Write(buffer, 0, 1);
@@ -283,7 +283,7 @@ namespace torvoLio
                 for (int i = 0; i < 16; i++)
                     data[i] = (byte)_serialPort.ReadByte();
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 return 0;
@@ -301,7 +301,7 @@ namespace torvoLio
         public void waitMe(int t)
         {
             Thread.Sleep(t);
-            buffer[0] = 11;
+            buffer[0] = AdsBootloaderCommand.RESET;
             _serialPort.Write(buffer, 0, 1);
             Thread.Sleep(10);
             _serialPort.ReadByte();
@@ -316,13 +316,13 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 0;
+                buffer[0] = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = addr;
                 _serialPort.Write(buffer, 0, 1);
                 data[0] = (byte)_serialPort.ReadByte();
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 return 0;
@@ -337,14 +337,14 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 6;
+                buffer[0] = AdsBootloaderCommand.WRITE_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = address;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = data;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 return 0;
@@ -364,11 +364,11 @@ namespace torvoLio
             try
             {
                 // issue USE_SECURITY_MANAGER to unlock the module before write attempt
-                buffer[0] = 4;
+                buffer[0] = AdsBootloaderCommand.KEEP_ALIVE;
                 _serialPort.Write(buffer, 0, 1);
                 _serialPort.ReadByte();
 
-                buffer[0] = 6;
+                buffer[0] = AdsBootloaderCommand.WRITE_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = address;
                 _serialPort.Write(buffer, 0, 1);
@@ -380,7 +380,7 @@ namespace torvoLio
                     Thread.Sleep(10);
                     _serialPort.Write(data, i, 1);
                 }
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 2;
 
                 return 0;
@@ -400,14 +400,14 @@ namespace torvoLio
             try
             {
                 Thread.Sleep(350);
-                buffer[0] = 6;
+                buffer[0] = AdsBootloaderCommand.WRITE_EEPROM_PAGE;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = 208;
                 _serialPort.Write(buffer, 0, 1);
                 buffer[0] = k;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 2;
 
                 return 0;
@@ -425,20 +425,20 @@ namespace torvoLio
         public int openDevice()
         {
             string port = "";
-            string slip = "";
+            string data = "";
 
             DetectWebLinkDevice d = new DetectWebLinkDevice();
 
-            if (d.DetectDevice(ref port, ref slip) == false)
+            if (d.DetectDevice(ref port, ref data) == false)
             {
                 return 1;
             }
 
             _serialPort = new SerialPort();
             _serialPort.PortName = port;
-            _serialPort.BaudRate = 9600;
+            _serialPort.BaudRate = defaultBaudRate;
             _serialPort.Parity = Parity.None;
-            _serialPort.DataBits = 8;
+            _serialPort.DataBits = defaultDataBit;
             _serialPort.StopBits = StopBits.One;
             _serialPort.ReadTimeout = 500;
             _serialPort.WriteTimeout = 500;
@@ -455,18 +455,18 @@ namespace torvoLio
             try
             {
                 string port = "";
-                string slip = "";
+                string data = "";
                 useUSB = false;
 
                 DetectUSBDevice d = new DetectUSBDevice();
-                if (d.DetectDevice(ref port, ref slip) == true)
+                if (d.DetectDevice(ref port, ref data) == true)
                 {
                     useUSB = true;
                     return 1;
                 }
 
                 DetectWebLinkDevice u = new DetectWebLinkDevice();
-                if (u.DetectDevice(ref port, ref slip) == true)
+                if (u.DetectDevice(ref port, ref data) == true)
                 {
                     return 0;
                 }
@@ -522,13 +522,13 @@ namespace torvoLio
                 }
 
                 string port = "";
-                string slip = "";
+                string data = "";
 
                 DetectUSBDevice d = new DetectUSBDevice();
-                if (d.DetectDevice(ref port, ref slip) == false)
+                if (d.DetectDevice(ref port, ref data) == false)
                 {
                     DetectWebLinkDevice u = new DetectWebLinkDevice();
-                    if (u.DetectDevice(ref port, ref slip) == false)
+                    if (u.DetectDevice(ref port, ref data) == false)
                     {
                         return 1;
                     }
@@ -543,9 +543,9 @@ namespace torvoLio
                 {
                     _serialPort.PortName = port;
                 }
-                _serialPort.BaudRate = 9600;
+                _serialPort.BaudRate = defaultBaudRate;
                 _serialPort.Parity = Parity.None;
-                _serialPort.DataBits = 8;
+                _serialPort.DataBits = defaultDataBit;
                 _serialPort.StopBits = StopBits.One;
                 _serialPort.ReadTimeout = defaultReadTimeOut;
                 _serialPort.WriteTimeout = defaultWriteTimeOut;
@@ -569,28 +569,28 @@ namespace torvoLio
                         _serialPort.DtrEnable = true;
 
                         // need to reassign serial port, otherwise the switch to bootloader after loading won't happen
-                        _serialPort.BaudRate = 9600;
+                        _serialPort.BaudRate = defaultBaudRate;
                     }
                     _serialPort.Open();
 
 
 
                     // need to flush the UART until when get error on reading
-                    byte t = 0;
+                    byte data_read = 0;
                     // Drains up to ten stale bytes and stops early once a zero byte arrives and
                     // nothing more is buffered, or once a read times out.
                     for (int j = 0; j < 10; j++)
                     {
                         try
                         {
-                            t = (byte)_serialPort.ReadByte();
+                            data_read = (byte)_serialPort.ReadByte();
                         }
                         catch (TimeoutException)
                         {
                             break;
                         }
 
-                        if (t == 0)
+                        if (data_read == 0)
                         {
                             try
                             {
@@ -611,17 +611,17 @@ namespace torvoLio
                     _serialPort.Open();
                 }
 
-                buffer[0] = 1;
-                byte i = 0;
+                buffer[0] = AdsBootloaderCommand.NORMAL_GET_BOOTLOADER_VERSION;
+                byte reply = 0;
                 // Keeps repeating command 1 while the device answers 0; there is no retry cap, so
                 // only a read timeout ends a device that keeps answering 0.
                 do
                 {
                     _serialPort.Write(buffer, 0, 1);
-                    i = (byte)_serialPort.ReadByte();
-                } while (i == 0);
+                    reply = (byte)_serialPort.ReadByte();
+                } while (reply == 0);
 
-                if (i != 0x02)
+                if (reply != 0x02)
                 {
                     return 2;
                 }
@@ -660,15 +660,15 @@ namespace torvoLio
 
             try
             {
-                buffer[0] = 7;
+                buffer[0] = AdsBootloaderCommand.ENTER_HIGH_SPEED;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
                 // The local baud rate changes only after the device confirms with 0x55, so both
                 // ends switch together.
-                _serialPort.BaudRate = 57600;
+                _serialPort.BaudRate = AdsPlugin.DEFAULT_HIGH_SPEED_BAUDRATE;
                 return 0;
             }
             catch (Exception)
@@ -686,13 +686,13 @@ namespace torvoLio
             }
             try
             {
-                buffer[0] = 8;
+                buffer[0] = AdsBootloaderCommand.EXIT_HIGH_SPEED;
                 _serialPort.Write(buffer, 0, 1);
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 1;
 
-                _serialPort.BaudRate = 9600;
+                _serialPort.BaudRate = defaultBaudRate;
                 return 0;
             }
             catch (Exception)
@@ -731,11 +731,11 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 1;
+                buffer[0] = AdsBootloaderCommand.ALL_SEND_CTR;
                 _serialPort.Write(buffer, 0, 1);
                 _serialPort.Write(CTR, 0, CTR.Length);
                 _serialPort.ReadTimeout = 5000;
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                 {
                     _serialPort.ReadTimeout = defaultReadTimeOut;
                     return 1;
@@ -758,14 +758,14 @@ namespace torvoLio
         {
             try
             {
-                buffer[0] = 3;
+                buffer[0] = AdsBootloaderCommand.SEND_MAC;
                 _serialPort.Write(buffer, 0, 1);
                 _serialPort.Write(MAC, 0, MAC.Length);
 
                 if (_serialPort.ReadByte() != 'f')
                     return 1;
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 2;
 
                 return 0;
@@ -808,7 +808,7 @@ namespace torvoLio
                 if (_serialPort.ReadByte() != (i % 256))
                     return 1;
 
-                if (_serialPort.ReadByte() != 0x55)
+                if (_serialPort.ReadByte() != (byte)Response.RESPONSE_ACK)
                     return 2;
 
                 return 0;
@@ -842,7 +842,7 @@ namespace torvoLio
                         _serialPort.ReadByte();
                     }
 
-                    buffer[0] = 13;
+                    buffer[0] = AdsBootloaderCommand.REQUEST_PARAMETERS;
                     _serialPort.Write(buffer, 0, 1);
                     Thread.Sleep(10);
                     _serialPort.Write(code, 0, blocksize);
@@ -884,7 +884,7 @@ namespace torvoLio
         {
             IsFramed = framed;
             ChainPosition = position;
-            HexCommand = (int)AdsBootloaderCommand.REQUEST_PARAMETERS;
+            HexCommand = AdsBootloaderCommand.REQUEST_PARAMETERS;
             StartDelay = 10;
             AfterCommandDelay = 10;
         }
@@ -892,7 +892,7 @@ namespace torvoLio
         public override Frame execute(byte[] data)
         {
             Frame send_frame = new Frame();
-            Frame receive_frame = new Frame();
+            Frame data_frame = new Frame();
 
             Thread.Sleep(StartDelay);
 
@@ -903,12 +903,12 @@ namespace torvoLio
             Thread.Sleep(AfterCommandDelay);
 
             // data length must fit the frame's data buffer, or indexing fails.
-            receive_frame.dlc = data.Length;
+            data_frame.dlc = data.Length;
             for (int i = 0; i < data.Length; i++)
             {
-                receive_frame.data.xData[i] = data[i];
+                data_frame.data.xData[i] = data[i];
             }
-            send(ref receive_frame, true);
+            send(ref data_frame, true);
             wait(1);
             return ReceiveFrame;
         }
@@ -916,15 +916,15 @@ namespace torvoLio
 
     internal class ExitHighSpeed : AdsCommand
     {
-        private int low_speed_baud_rate = 9600;
+        private int low_speed_baud_rate = AdsPlugin.DEFAULT_LOW_SPEED_BAUDRATE;
         public int LowSpeedBaudRate { get { return low_speed_baud_rate; } set { low_speed_baud_rate = value; } }
 
         public ExitHighSpeed(bool framed = false, byte position = 0x00)
         {
             IsFramed = framed;
             ChainPosition = position;
-            HexCommand = (int)AdsBootloaderCommand.EXIT_HIGH_SPEED;
-            LowSpeedBaudRate = 9600;
+            HexCommand = AdsBootloaderCommand.EXIT_HIGH_SPEED;
+            LowSpeedBaudRate = AdsPlugin.DEFAULT_LOW_SPEED_BAUDRATE;
         }
 
         public override Frame execute(byte[] data = null)

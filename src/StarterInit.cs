@@ -6,7 +6,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x00;
+            this.HexCommand = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
         }
         /// <summary>
         /// This command is always sent unframed as cmd 0x00 plus data. IsFramed and ChainPosition

@@ -9,7 +9,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x00;
+            this.HexCommand = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
         }
         /// <summary>
         /// Sends the same bytes as StarterInit: unframed cmd 0x00 followed by data. IsFramed and

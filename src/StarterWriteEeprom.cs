@@ -9,7 +9,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x06;
+            this.HexCommand = AdsBootloaderCommand.WRITE_EEPROM_PAGE;
         }
         /// <summary>
         /// Always unframed: cmd 0x06 followed by data, then wait(1). IsFramed and ChainPosition are

@@ -6,7 +6,7 @@ namespace torvoLio
         {
             this.IsFramed = framed;
             this.ChainPosition = position;
-            this.HexCommand = 0x22;
+            this.HexCommand = AdsBootloaderCommand.FRAMED_CHAIN_WRITE_FLASH_PAGE;
         }
         /// <summary>
         /// The framed path uses HexCommand 0x22, but the unframed path sends cmd 0x02. Both paths
@@ -23,7 +23,7 @@ namespace torvoLio
             else
             {
                 frame = new Frame();
-                frame.cmd = 0x02;
+                frame.cmd = AdsBootloaderCommand.ALL_WRITE_FLASH_PAGE;
                 frame.dlc = data.Length;
                 for (int i = 0; i < data.Length; i++)
                 {

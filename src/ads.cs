@@ -243,7 +243,7 @@ namespace torvoLio
         {
             IsFramed = framed;
             ChainPosition = position;
-            HexCommand = 36;
+            HexCommand = AdsBootloaderCommand.UNLOCK;
         }
 
         public override Frame execute(byte[] data = null)
@@ -406,7 +406,7 @@ namespace torvoLio
         {
             IsFramed = framed;
             ChainPosition = position;
-            HexCommand = 4;
+            HexCommand = AdsBootloaderCommand.KEEP_ALIVE;
         }
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace torvoLio
 
     class EnterHighSpeed : AdsCommand
     {
-        private int high_speed_baud_rate = 57600;
+        private int high_speed_baud_rate = AdsPlugin.DEFAULT_HIGH_SPEED_BAUDRATE;
         public int HighSpeedBaudRate
         {
             get
@@ -451,8 +451,8 @@ namespace torvoLio
         {
             IsFramed = framed;
             ChainPosition = position;
-            HighSpeedBaudRate = 57600;
-            HexCommand = 7;
+            HighSpeedBaudRate = AdsPlugin.DEFAULT_HIGH_SPEED_BAUDRATE;
+            HexCommand = AdsBootloaderCommand.ENTER_HIGH_SPEED;
         }
 
         public override Frame execute(byte[] data = null)
@@ -823,7 +823,7 @@ namespace torvoLio
                 {
                     if(((temp ^ a) & 0x8000) != 0)
                     {
-                        temp = (ushort)((temp << 1) ^ (0x1021));
+                        temp = (ushort)((temp << 1) ^ poly);
                     } else {
                         temp = (ushort)(temp << 1);
                     }
