@@ -25,7 +25,7 @@ namespace torvoLio
                 frame.data.xData[i] = data[i];
             }
             base.send(ref frame, true);
-            base.wait(8);
+            base.wait(RennotoCustom.WRITE_RESPONSE_LENGTH);
             return ReceiveFrame;
         }
     }

@@ -218,7 +218,7 @@ namespace torvoLio
 
                 // Sent without the DTR/RTS toggle, because the bootloader is already running. The
                 // status byte that follows the acknowledge is read only to clear it from the line.
-                data_buffer[0] = 0x0B;
+                data_buffer[0] = AdsBootloaderCommand.RESET;
                 _serialPort.Write(data_buffer, 0, 1);
 
                 if (_serialPort.ReadByte() != COMMAND_ACKNOWLEDGE)
@@ -243,7 +243,7 @@ namespace torvoLio
             int retVal = 0;
             try
             {
-                data_buffer[0] = 0x05;
+                data_buffer[0] = AdsBootloaderCommand.QUIT_BOOTLOADER;
                 _serialPort.Write(data_buffer, 0, 1);
                 retVal = 0;
             }
@@ -300,11 +300,10 @@ namespace torvoLio
 
             try
             {
-                data_buffer[0] = 0x04;
+                data_buffer[0] = AdsBootloaderCommand.KEEP_ALIVE;
                 _serialPort.Write(data_buffer, 0, 1);
 
-                byte COMMAND_ACK = (byte)_serialPort.ReadByte();
-                if (COMMAND_ACK != COMMAND_ACKNOWLEDGE)
+                if (_serialPort.ReadByte() != COMMAND_ACKNOWLEDGE)
                 {
                     throw new Exception("Acknowledge not received");
                 }
@@ -379,7 +378,7 @@ namespace torvoLio
             else
             {
                 data_buffer = new byte[1];
-                data_buffer[0] = 0x00;
+                data_buffer[0] = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE;
 
                 frame_buffer = eeprom_instance.execute(data_buffer);
             }
@@ -444,7 +443,7 @@ namespace torvoLio
             System.Threading.Thread.Sleep(t);
             // The 0x0B answer has to be read, or the stale acknowledge would be taken as the reply
             // to the next command.
-            data_buffer[0] = 0x0B;
+            data_buffer[0] = AdsBootloaderCommand.RESET;
             _serialPort.Write(data_buffer, 0, 1);
             System.Threading.Thread.Sleep(10);
             _serialPort.ReadByte(); // DO not remove, this clears the ACK from USB
@@ -507,7 +506,7 @@ namespace torvoLio
                 Thread.Sleep(open_delay);
                 _serialPort.Close();
                 _serialPort.RtsEnable = true;
-                _serialPort.DtrEnable = true;;
+                _serialPort.DtrEnable = true;
             }
             catch(Exception e)
             {
@@ -515,7 +514,7 @@ namespace torvoLio
             //set default baud rate, parity, data bits
             _serialPort.BaudRate = DEFAULT_BAUD_RATE;
             _serialPort.Parity = Parity.None;
-            _serialPort.DataBits = 8;
+            _serialPort.DataBits = DEFAULT_DATABIT;
             _serialPort.StopBits = StopBits.Two;
             _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
             _serialPort.WriteTimeout = DEFAULT_WRITE_TIMEOUT;
@@ -576,7 +575,7 @@ namespace torvoLio
 
                 _serialPort.BaudRate = DEFAULT_BAUD_RATE;
                 _serialPort.Parity = Parity.None;
-                _serialPort.DataBits = 8;
+                _serialPort.DataBits = DEFAULT_DATABIT;
                 _serialPort.StopBits = StopBits.Two;
                 _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
                 _serialPort.WriteTimeout = DEFAULT_WRITE_TIMEOUT;
@@ -646,18 +645,18 @@ namespace torvoLio
                     }
                 }
 
-                data_buffer[0] = 0x01; // get Bootloader command
-                byte COMMAND_ACK = 0x00;
+                data_buffer[0] = AdsBootloaderCommand.NORMAL_GET_BOOTLOADER_VERSION;
+                byte reply = 0x00;
                 // Sends the get-bootloader command up to 10 times. A 0x00 reply means no answer
                 // yet, so it tries again. A 0x02 reply is the bootloader acknowledge. Any other
                 // byte ends the call with code 2.
                 for (int i = 0; i < 10; i++)
                 {
                     _serialPort.Write(data_buffer, 0, 1);
-                    COMMAND_ACK = (byte)_serialPort.ReadByte();
-                    if (COMMAND_ACK != 0x00)
+                    reply = (byte)_serialPort.ReadByte();
+                    if (reply != 0x00)
                     {
-                        if (COMMAND_ACK == 0x02)
+                        if (reply == 0x02)
                         {
                             //bootloader acknowledge
                             break;
@@ -695,7 +694,7 @@ namespace torvoLio
         }
 
 
-        public int EnterHighSpeed (int high_speed_baud_rate = 57600)
+        public int EnterHighSpeed (int high_speed_baud_rate = AdsPlugin.DEFAULT_HIGH_SPEED_BAUDRATE)
         {
             int retVal = 0;
 
@@ -707,7 +706,7 @@ namespace torvoLio
 
             try
             {
-                data_buffer[0] = 0x07;
+                data_buffer[0] = AdsBootloaderCommand.ENTER_HIGH_SPEED;
                 _serialPort.Write(data_buffer, 0, 1);
 
                 //wait for acknowledge
@@ -729,7 +728,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int ExitHighSpeed(int low_speed_baud_rate = 9600)
+        public int ExitHighSpeed(int low_speed_baud_rate = DEFAULT_BAUD_RATE)
         {
             int retVal = 0;
 
@@ -741,7 +740,7 @@ namespace torvoLio
 
             try
             {
-                data_buffer[0] = 0x08;
+                data_buffer[0] = AdsBootloaderCommand.EXIT_HIGH_SPEED;
                 _serialPort.Write(data_buffer, 0, 1);
 
                 //wait for acknowledge
@@ -797,7 +796,7 @@ namespace torvoLio
             try
             {
                 //start updating
-                data_buffer[0] = 0x01;
+                data_buffer[0] = AdsBootloaderCommand.ALL_SEND_CTR;
                 _serialPort.Write(data_buffer, 0, 1);
 
                 _serialPort.Write(CTR, 0, CTR.Length);
@@ -809,12 +808,12 @@ namespace torvoLio
                 {
                     throw new Exception("Acknowledge was not received");
                 }
-                _serialPort.ReadTimeout = 1000;
+                _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
                 retVal = 0;
             }
             catch (Exception ex)
             {
-                _serialPort.ReadTimeout = 1000;
+                _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
                 retVal = 1;
             }
 
@@ -827,15 +826,14 @@ namespace torvoLio
             int retVal = 0;
             try
             {
-                data_buffer[0] = 0x03;
+                data_buffer[0] = AdsBootloaderCommand.SEND_MAC;
                 _serialPort.Write(data_buffer, 0, 1);
 
                 _serialPort.Write(MAC, 0, MAC.Length);
 
-                byte COMMAND_ACK = (byte)_serialPort.ReadByte();
                 // The MAC needs two replies: 0x66 first, then the common acknowledge. A wrong
                 // first byte gives 1, and a missing acknowledge gives 2.
-                if (COMMAND_ACK != 0x66)
+                if (_serialPort.ReadByte() != 0x66)
                 {
                     retVal = 1;
                     return retVal;
@@ -877,7 +875,7 @@ namespace torvoLio
 
                     for (int j = 0; j < loops; j++)
                     {
-                        _serialPort.Write(code, (int)(j * chunk_size), chunk_size);
+                        _serialPort.Write(code, j * chunk_size, chunk_size);
                     }
                     _serialPort.Write(code, loops * chunk_size, blocksize % chunk_size);
                 }
@@ -886,10 +884,9 @@ namespace torvoLio
                     _serialPort.Write(code, 0, blocksize);
                 }
 
-                byte COMMAND_ACK = (byte)_serialPort.ReadByte();
                 // The device echoes the block index modulo 256. For example, block 300 is answered
                 // with 44. A mismatch gives code 1, and a missing final acknowledge gives code 2.
-                if (COMMAND_ACK != (i % 0x100))
+                if ((byte)_serialPort.ReadByte() != (i % 0x100))
                 {
                     retVal = 1;
                 }
@@ -936,7 +933,7 @@ namespace torvoLio
                         Thread.Sleep(10);
                         _serialPort.ReadByte();
                     }
-                    data_buffer[0] = 0x0D;
+                    data_buffer[0] = AdsBootloaderCommand.REQUEST_PARAMETERS;
                     _serialPort.Write(data_buffer, 0, 1);
                     Thread.Sleep(10);
                     _serialPort.Write(code, 0, blocksize);
@@ -946,18 +943,18 @@ namespace torvoLio
                     _serialPort.Write(code, 0, blocksize);
                 }
 
-                int COMMAND_ACK = _serialPort.ReadByte();
-                if (COMMAND_ACK != 0x11)
+                int reply = _serialPort.ReadByte();
+                if (reply != 0x11)
                 {
-                     _serialPort.ReadTimeout = 1000;
+                     _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
                 }
 
-                return COMMAND_ACK;
+                return reply;
 
             }
             catch (Exception ex)
             {
-                _serialPort.ReadTimeout = 1000;
+                _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
                 return 1;
             }
         }
@@ -966,7 +963,7 @@ namespace torvoLio
         /// Returns 0 on success, 1 when the reply is rejected, and 2 on an exception. The page and
         /// speed fields are updated only on success.
         /// </summary>
-        public int unlockBootLoader(byte[] lockCode, int read_time_out = 1000, byte command = 0x24, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int unlockBootLoader(byte[] lockCode, int read_time_out = 1000, byte command = AdsBootloaderCommand.UNLOCK, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
 
@@ -990,12 +987,12 @@ namespace torvoLio
 
                 frame_buffer = new Frame();
 
-                Unlock start_instance = new Unlock(UseFrames, chain_position);
-                start_instance.SerialConnection = _serialPort;
-                start_instance.HexCommand = command;
-                start_instance.WaitTimeout = wait_timeout;
+                Unlock unlock_instance = new Unlock(UseFrames, chain_position);
+                unlock_instance.SerialConnection = _serialPort;
+                unlock_instance.HexCommand = command;
+                unlock_instance.WaitTimeout = wait_timeout;
 
-                frame_buffer = start_instance.execute(data_buffer);
+                frame_buffer = unlock_instance.execute(data_buffer);
 
                 // Reply layout: status at [0] (must be 0x00), four 16-bit fields at [1..8], max
                 // UART speed at [9], and the acknowledge at [10].
@@ -1033,7 +1030,7 @@ namespace torvoLio
 
                     maxUartSpeed = Convert.ToInt32(frame_buffer.data.xData[index]);
                 }
-                _serialPort.ReadTimeout = 1000;
+                _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
             }
             catch (Exception ex)
             {
@@ -1043,7 +1040,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int setFramed(byte command = 0x25, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int setFramed(byte command = AdsBootloaderCommand.FRAMED_MODE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
             
@@ -1052,12 +1049,12 @@ namespace torvoLio
             {
                 frame_buffer = new Frame();
 
-                SetFramed start_instance = new SetFramed(UseFrames, chain_position);
-                start_instance.SerialConnection = _serialPort;
-                start_instance.WaitTimeout = wait_timeout;
-                start_instance.HexCommand = command;
+                SetFramed set_framed_instance = new SetFramed(UseFrames, chain_position);
+                set_framed_instance.SerialConnection = _serialPort;
+                set_framed_instance.WaitTimeout = wait_timeout;
+                set_framed_instance.HexCommand = command;
 
-                frame_buffer = start_instance.execute(null);
+                frame_buffer = set_framed_instance.execute(null);
 
 
                 // UseFrames follows the result, and every later command is built with this flag. A
@@ -1083,7 +1080,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int setCustomSpeed(int new_speed, byte command = 0x27, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int setCustomSpeed(int new_speed, byte command = AdsBootloaderCommand.SET_CUSTOM_SPEED, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
             //COM object of the instance
@@ -1125,7 +1122,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public bool initUpdate(byte[] ctr, int read_timeout, byte command = 0x28, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool initUpdate(byte[] ctr, int read_timeout, byte command = AdsBootloaderCommand.FRAMED_CHAIN_SEND_CTR, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
             frame_buffer = new Frame();
@@ -1148,7 +1145,7 @@ namespace torvoLio
             {
                 retVal = true;
             }
-            _serialPort.ReadTimeout = 1000;
+            _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT;
             return retVal;
         }
 
@@ -1156,18 +1153,18 @@ namespace torvoLio
         /// The acknowledge is at [1] here. The whole reply frame is handed back through end_frame
         /// whatever the result.
         /// </summary>
-        public bool endUpdate(byte[] mac, ref Frame end_frame, byte command = 0x03, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool endUpdate(byte[] mac, ref Frame end_frame, byte command = AdsBootloaderCommand.SEND_MAC, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
 
             frame_buffer = new Frame();
 
-            EndUpdate init_update_instance = new EndUpdate(UseFrames, chain_position);
-            init_update_instance.SerialConnection = _serialPort;
-            init_update_instance.HexCommand = command;
-            init_update_instance.WaitTimeout = wait_timeout;
+            EndUpdate end_update_instance = new EndUpdate(UseFrames, chain_position);
+            end_update_instance.SerialConnection = _serialPort;
+            end_update_instance.HexCommand = command;
+            end_update_instance.WaitTimeout = wait_timeout;
 
-            frame_buffer = init_update_instance.execute(mac);
+            frame_buffer = end_update_instance.execute(mac);
 
             if ((frame_buffer.data.xData[1] != (byte)Response.RESPONSE_ACK) ||
             (!frame_buffer.isNewFrame))
@@ -1181,7 +1178,7 @@ namespace torvoLio
             end_frame = frame_buffer;
             return retVal;
         }
-        public void newQuitBootloader(byte command = 0x05, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public void newQuitBootloader(byte command = AdsBootloaderCommand.QUIT_BOOTLOADER, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             frame_buffer = new Frame();
 
@@ -1194,7 +1191,7 @@ namespace torvoLio
         }
 
 
-        public int sendCodeBlock(byte[] code, byte command = 0x22, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int sendCodeBlock(byte[] code, byte command = AdsBootloaderCommand.FRAMED_CHAIN_WRITE_FLASH_PAGE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
 
             int retVal = 0;
@@ -1236,7 +1233,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int getChain(byte command = 0x23, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int getChain(byte command = AdsBootloaderCommand.GET_CHAIN, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
 
@@ -1270,7 +1267,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int starterInit(byte command = 0x00, byte data = 0xD0, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int starterInit(byte command = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE, byte data = 0xD0, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
 
@@ -1300,7 +1297,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public bool starter_read_eeprom(byte[] data, ref byte[] data_read, byte command = 0x00, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool starter_read_eeprom(byte[] data, ref byte[] data_read, byte command = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
 
@@ -1332,7 +1329,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int flash_starter_os(byte[] code, int blocksize, bool send_start_command, int send_start_command_delay = 10, byte command = 0x0D)
+        public int flash_starter_os(byte[] code, int blocksize, bool send_start_command, int send_start_command_delay = 10, byte command = AdsBootloaderCommand.REQUEST_PARAMETERS)
         {
             int retVal = 0;
 
@@ -1340,7 +1337,7 @@ namespace torvoLio
             {
                 if (send_start_command)
                 {
-                    data_buffer[0] = (byte)command;
+                    data_buffer[0] = command;
                     _serialPort.Write(data_buffer, 0, 1);
                     Thread.Sleep(send_start_command_delay);
                     _serialPort.Write(code, 0, blocksize);
@@ -1367,7 +1364,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public bool module_read_eeprom(byte[] address, ref byte[] data_read, byte command = 0x00, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool module_read_eeprom(byte[] address, ref byte[] data_read, byte command = AdsBootloaderCommand.ALL_READ_EEPROM_PAGE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
 
@@ -1420,7 +1417,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public bool starter_write_eeprom(byte[] addresses, byte[] data_write, byte command = 0x06, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool starter_write_eeprom(byte[] addresses, byte[] data_write, byte command = AdsBootloaderCommand.WRITE_EEPROM_PAGE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
 
@@ -1452,7 +1449,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public bool module_write_eeprom(byte address, byte[] data_write, byte command = 0x06, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public bool module_write_eeprom(byte address, byte[] data_write, byte command = AdsBootloaderCommand.WRITE_EEPROM_PAGE, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             bool retVal = false;
 
@@ -1517,11 +1514,11 @@ namespace torvoLio
 
                     _serialPort.BaudRate = DEFAULT_BAUD_RATE;
                     _serialPort.Parity = Parity.None;
-                    _serialPort.DataBits = 8;
+                    _serialPort.DataBits = DEFAULT_DATABIT;
                     // The custom device uses one stop bit. The modules use two.
                     _serialPort.StopBits = StopBits.One;
-                    _serialPort.ReadTimeout = 500;
-                    _serialPort.WriteTimeout = 500;
+                    _serialPort.ReadTimeout = DEFAULT_READ_TIMEOUT_CUSTOM_DEVICE;
+                    _serialPort.WriteTimeout = DEFAULT_WRITE_TIMEOUT_CUSTOM_DEVICE;
                     _serialPort.RtsEnable = true;
                     _serialPort.DtrEnable = true;
                     _serialPort.Handshake = Handshake.None;
@@ -1549,21 +1546,21 @@ namespace torvoLio
                     // checksum over the body only (bytes 8 to 14).
                     byte[] init_packet = new byte[16];
                     int i;
-                    for (i = 0; i < 0x08; i++)
+                    for (i = 0; i < RennotoCustom.INIT_DETECT_PREFIX_LENGTH; i++)
                     {
-                        init_packet[i] = 0xF0;
+                        init_packet[i] = RennotoCustom.INIT_DETECT_PREFIX;
                     }
 
-                    init_packet[i++] = 0x09;
+                    init_packet[i++] = RennotoCustom.START_FRAME;
                     init_packet[i++] = 0x07;
-                    init_packet[i++] = 0x81;
-                    init_packet[i++] = 0x6A;
-                    init_packet[i++] = 0x6B;
-                    init_packet[i++] = 0x6C;
-                    init_packet[i++] = 0x61;
+                    init_packet[i++] = RennotoCustom.INIT_REQUEST_ID;
+                    init_packet[i++] = RennotoCustom.KEY_1;
+                    init_packet[i++] = RennotoCustom.KEY_2;
+                    init_packet[i++] = RennotoCustom.KEY_3;
+                    init_packet[i++] = RennotoCustom.KEY_4;
 
                     byte[] packet_we_care_about = new byte[7];
-                    Array.Copy(init_packet, 8, packet_we_care_about, 0, packet_we_care_about.Length);
+                    Array.Copy(init_packet, RennotoCustom.INIT_DETECT_PREFIX_LENGTH, packet_we_care_about, 0, packet_we_care_about.Length);
                     byte checksum = Utils.CalculateChecksum(packet_we_care_about);
                     init_packet[i++] = checksum;
 
@@ -1581,7 +1578,7 @@ namespace torvoLio
 
                     // Status is at [3], and 0x00 means success. A missing frame gives 1. Any other
                     // status is returned as the result.
-                    if ((frame_buffer.data.xData[3] != 0x00) ||
+                    if ((frame_buffer.data.xData[3] != RennotoCustom.STATUS_NORMAL) ||
                     (!frame_buffer.isNewFrame))
                     {
                         if (!frame_buffer.isNewFrame)
@@ -1642,9 +1639,9 @@ namespace torvoLio
             CustomDeviceSessionId = CustomDeviceSessionId.PadLeft(4,'0');
 
             byte[] exit_packet = new byte[6];
-            exit_packet[0] = (byte)0x09;
-            exit_packet[1] = (byte)0x05;
-            exit_packet[2] = (byte)0x8E;
+            exit_packet[0] = RennotoCustom.START_FRAME;
+            exit_packet[1] = RennotoCustom.EXIT_REQUEST_LENGTH;
+            exit_packet[2] = RennotoCustom.EXIT_REQUEST_ID;
             exit_packet[3] = Convert.ToByte(CustomDeviceSessionId.Substring(0, 2),16); //Session_Id MSB
             exit_packet[4] = Convert.ToByte(CustomDeviceSessionId.Substring(2,2), 16); //Session_Id LSB
 
@@ -1664,7 +1661,7 @@ namespace torvoLio
 
             frame_buffer = exit_session.execute(data_buffer);
 
-            if ((frame_buffer.data.xData[3] != 0x00) ||
+            if ((frame_buffer.data.xData[3] != RennotoCustom.STATUS_NORMAL) ||
             (!frame_buffer.isNewFrame))
             {
                 if (!frame_buffer.isNewFrame)
@@ -1698,9 +1695,9 @@ namespace torvoLio
             data_read = new byte[data.Length];
             
             data_buffer = new byte[7];
-            data_buffer[0] = (byte)0x09;//READ_EEPROM_CUSTOM_DEVICE_COMMAND
-            data_buffer[1] = (byte)0x06;
-            data_buffer[2] = (byte)0x82;
+            data_buffer[0] = RennotoCustom.START_FRAME;
+            data_buffer[1] = RennotoCustom.READ_REQUEST_LENGTH;
+            data_buffer[2] = RennotoCustom.READ_REQUEST_ID;
             data_buffer[3] = Convert.ToByte(CustomDeviceSessionId.Substring(0, 2), 16); //Session_Id MSB
             data_buffer[4] = Convert.ToByte(CustomDeviceSessionId.Substring(2, 2), 16); //Session_Id LSB
 
@@ -1720,7 +1717,7 @@ namespace torvoLio
                 data_buffer[6] = checksum;
                 frame_buffer = read_instance.execute(data_buffer);
 
-                if ((frame_buffer.data.xData[3] != 0x00) ||
+                if ((frame_buffer.data.xData[3] != RennotoCustom.STATUS_NORMAL) ||
                 (!frame_buffer.isNewFrame))
                 {
                     if (!frame_buffer.isNewFrame)
@@ -1751,15 +1748,15 @@ namespace torvoLio
 
             frame_buffer = new Frame();
 
-            CustomDeviceWriteEeprom starter_write_instance = new CustomDeviceWriteEeprom(false,0x00);
-            starter_write_instance.SerialConnection = _serialPort;
+            CustomDeviceWriteEeprom write_instance = new CustomDeviceWriteEeprom(false,0x00);
+            write_instance.SerialConnection = _serialPort;
 
             CustomDeviceSessionId = CustomDeviceSessionId.PadLeft(4, '0');
 
             data_buffer = new byte[8];
-            data_buffer[0] = (byte)0x09;//WRITE_EEPROM_CUSTOM_DEVICE_COMMAND
-            data_buffer[1] = (byte)0x07;
-            data_buffer[2] = (byte)0x83;
+            data_buffer[0] = RennotoCustom.START_FRAME;
+            data_buffer[1] = RennotoCustom.WRITE_REQUEST_LENGTH;
+            data_buffer[2] = RennotoCustom.WRITE_REQUEST_ID;
             data_buffer[3] = Convert.ToByte(CustomDeviceSessionId.Substring(0, 2), 16); //Session_Id MSB
             data_buffer[4] = Convert.ToByte(CustomDeviceSessionId.Substring(2, 2), 16); //Session_Id LSB
 
@@ -1779,9 +1776,9 @@ namespace torvoLio
                 checksum = Utils.CalculateChecksum(packet_we_care_about);
                 data_buffer[7] = checksum;
 
-                frame_buffer = starter_write_instance.execute(data_buffer);
+                frame_buffer = write_instance.execute(data_buffer);
 
-                if ((frame_buffer.data.xData[3] != 0x00) ||
+                if ((frame_buffer.data.xData[3] != RennotoCustom.STATUS_NORMAL) ||
                 (!frame_buffer.isNewFrame))
                 {
                     if (!frame_buffer.isNewFrame)
@@ -1802,7 +1799,7 @@ namespace torvoLio
             return retVal;
         }
 
-        public int getChainBootloader(byte command = 0x29, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
+        public int getChainBootloader(byte command = AdsBootloaderCommand.ALL_GET_BOOTLOADER_VERSION, int wait_timeout = DEFAULT_WAIT_TIMEOUT)
         {
             int retVal = 0;
 

@@ -860,7 +860,7 @@ namespace torvoLio
             }
             send(ref sendF, true); //True because it doesn't send the command.
             // Waits for an 8-character raw reply.
-            wait(8);
+            wait(RennotoCustom.READ_RESPONSE_LENGTH);
             return ReceiveFrame;
         }
     }
