@@ -101,26 +101,24 @@ namespace torvoLio
         /// </summary>
         private bool GetDeviceInfoFromReg(string com, ref string data)
         {
-            RegistryKey localMachine = Registry.LocalMachine;
-            localMachine = localMachine.OpenSubKey(FTDIBUS_USB_TO_SERIAL_REG_KEY);
+            RegistryKey usbKey = Registry.LocalMachine.OpenSubKey(FTDIBUS_USB_TO_SERIAL_REG_KEY);
             bool result;
-            if (localMachine == null)
+            if (usbKey == null)
             {
                 result = false;
             }
             else
             {
-                if (localMachine.SubKeyCount == 0)
+                if (usbKey.SubKeyCount == 0)
                 {
                     result = false;
                 }
                 else
                 {
-                    string[] subKeyNames = localMachine.GetSubKeyNames();
+                    string[] subKeyNames = usbKey.GetSubKeyNames();
                     for (int i = 0; i < subKeyNames.Length; i++)
                     {
-                        string key = subKeyNames[i];
-                        RegistryKey registryKey = localMachine.OpenSubKey(key);
+                        RegistryKey registryKey = usbKey.OpenSubKey(subKeyNames[i]);
                         try
                         {
                             object value = registryKey.GetValue(REG_COM_FRIENDLY_NAME);

@@ -25,25 +25,25 @@ namespace torvoLio
 
         public static byte[] GenerateRandomSessionID()
         {
-            byte[] array = new byte[2];
+            byte[] sessionId = new byte[2];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
             {
                 // Two random bytes are drawn. The values 0x0000 and 0xFFFF are discarded and drawn
                 // again.
                 while (true)
                 {
-                    random.GetBytes(array);
-                    if (array[0] == 0 && array[1] == 0)
+                    random.GetBytes(sessionId);
+                    if (sessionId[0] == 0 && sessionId[1] == 0)
                     {
                         continue;
                     }
-                    if (array[0] != 255 || array[1] != 255)
+                    if (sessionId[0] != 255 || sessionId[1] != 255)
                     {
                         break;
                     }
                 }
             }
-            return array;
+            return sessionId;
         }
     }
 }

@@ -624,31 +624,26 @@ namespace torvoLio
             if (a_stringSize == 0) { size = a_string.Length; }
             else { size = a_stringSize; }
 
-            int bytesSent = 0, i = 0;
+            int byteIndex = 0, i = 0;
             char[] positionChars = new char[2];
 
             a_byteArray = new byte[size/2];
 
-            bytesSent = 0;
+            byteIndex = 0;
             for (i = 0; i < size; i += 2)
             {
                 positionChars[0] = a_string[i];
                 positionChars[1] = a_string[i+1];
-                int temp = ads.HexDigits2CharFor2(positionChars);
-                a_byteArray[bytesSent] = (byte)temp;
+                a_byteArray[byteIndex] = (byte)ads.HexDigits2CharFor2(positionChars);
                 // The output index moves by one for every two input characters.
-                bytesSent += 1; //one byte takes 2 hex char
+                byteIndex += 1; //one byte takes 2 hex char
             }
         }
 
         public static int atoi(string str)
         {
-            int i;
-
             // Int32.Parse throws on empty or non-numeric text; no fallback value is returned.
-            i = Int32.Parse(str);
-
-            return i;
+            return Int32.Parse(str);
         }
 
         /// <summary>
